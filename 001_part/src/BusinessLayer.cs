@@ -10,7 +10,7 @@ namespace myMvcBusinessLayer
 {
     public class BusinessLayer
     {
-        public bool SavePatient(Patient patient, out long patientIdentity, out string validationMessage)
+        public bool SavePatient(Patient patient, ref long patientIdentity, ref string validationMessage)
         {
             patientIdentity = 0;
 
@@ -29,7 +29,7 @@ namespace myMvcBusinessLayer
             return dl.ValidatePatientID(patient, out errorStatus, out errorMessage);
         }
 
-        public Patient GetPatientInformation(string patientID, out bool errorStatus, out string errorMessage)
+        public Patient GetPatientInformation(string patientID, ref bool errorStatus, ref string errorMessage)
         {
             DataLayer dl = new DataLayer();
             DataTable dt = dl.GetPatientInformation(patientID, out errorStatus, out errorMessage);

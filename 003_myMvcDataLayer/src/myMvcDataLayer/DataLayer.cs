@@ -109,7 +109,7 @@ namespace myMvcDataLayer
        /// <param name="saveMessage">Save user message</param>
        /// <param name="patientIdentity">Created new Patient ID if save new Patient</param>
        /// <returns>Save operation status</returns>
-       public bool SavePatient(myMvcPatient.Patient patient, out long patientIdentity, out string saveMessage)
+       public bool SavePatient(myMvcPatient.Patient patient, ref long patientIdentity, ref string saveMessage)
        {
            try
            {
