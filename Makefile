@@ -35,13 +35,21 @@ $(B)/SqlServer.exe: stubs/SqlServer/SqlServer.cs
 	@mkdir -p $(B)
 	mcs -nologo -out:$@ $^
 
-test: all
+$(B)/web: all 006_myMvcWeb/src/myMvcWeb/Default.aspx 006_myMvcWeb/src/myMvcWeb/web.config
+	mkdir -p $@/bin
+	cp 006_myMvcWeb/src/myMvcWeb/Default.aspx 006_myMvcWeb/src/myMvcWeb/web.config $@
+	cp $(B)/myMvcPatient.dll $(B)/myMvcDataLayer.dll $(B)/myMvcBusinessLayer.dll $(B)/myMvcController.dll $@/bin
+
+run: $(B)/web
+	bash 006_myMvcWeb/serve.sh
+
+test: all $(B)/web
 	mono $(B)/SqlServer.exe 1433 & pid=$$!; \
 	until (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; do kill -0 $$pid || exit 1; sleep 0.2; done; \
 	mono $(B)/MbUnitRunner.exe $(B)/myMvcTests.dll; rc=$$?; \
-	kill $$pid; exit $$rc
+	kill $$pid; [ $$rc = 0 ] && bash 006_myMvcWeb/serve.sh smoke
 
 clean:
 	rm -rf $(B)
 
-.PHONY: all test clean
+.PHONY: all run test clean
