@@ -26,7 +26,7 @@ $(B)/MbUnitRunner.exe: stubs/MbUnit/Runner.cs $(B)/MbUnit.dll
 	mcs -nologo -out:$@ $< -r:$(B)/MbUnit.dll -r:System.Web -r:System.Configuration
 
 $(B)/myMvcTests.dll: 004_myMvcTests/src/myMvcTests/UnitTests.cs $(B)/MbUnit.dll $(B)/myMvcPatient.dll $(B)/myMvcDataLayer.dll $(B)/myMvcBusinessLayer.dll $(B)/myMvcController.dll
-	$(MCS) -r:System.Web
+	$(MCS) -r:System.Web -r:System.Data
 
 $(B)/myMvcTests.dll.config: 004_myMvcTests/src/myMvcTests/App.config
 	cp $< $@

@@ -44,6 +44,12 @@ namespace MbUnit.Framework
                 throw new AssertionException("Expected a value other than <" + actual + ">.");
         }
 
+        public static void Contains(string actualValue, string expectedSubstring)
+        {
+            if (actualValue == null || !actualValue.Contains(expectedSubstring))
+                throw new AssertionException("Expected <" + actualValue + "> to contain <" + expectedSubstring + ">.");
+        }
+
         public static void GreaterThan<T>(T left, T right) where T : IComparable<T>
         {
             if (left.CompareTo(right) <= 0)

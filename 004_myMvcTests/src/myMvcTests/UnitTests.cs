@@ -4,6 +4,7 @@ using System.Web.UI.HtmlControls;
 using System.Web.UI.WebControls;
 using Gallio.Framework;
 using MbUnit.Framework;
+using myMvcBusinessLayer;
 using myMvcController;
 using myMvcDataLayer;
 using myMvcPatient;
@@ -332,6 +333,105 @@ namespace myMvcUnitTests
             Assert.AreEqual("", _txtCity.Text);
             Assert.AreEqual("", _txtState.Text);
             Assert.AreEqual("", _txtZipCode.Text);
+        }
+
+        // a patient that passes every rule
+        private Patient GenerateValidPatient()
+        {
+            return new Patient
+            {
+                PatientIdentity = 0,
+                PatientID = "RULES",
+                LastName = "LOVELACE",
+                FirstName = "ADA",
+                DateOfBirth = "12/10/1815",
+                AddressLine1 = "12 ST JAMES SQUARE",
+                AddressLine2 = "",
+                City = "LONDON",
+                State = "LN",
+                ZipCode = "12345"
+            };
+        }
+
+        [Test]
+        public void Validate_A_Patient_Against_Each_Rule()
+        {
+            //	arrange
+            BusinessLayer myBusinessLayer = new BusinessLayer();
+            string strMessage;
+            Patient myPatient;
+
+            //	act, assert: a required field left empty
+            myPatient = GenerateValidPatient();
+            myPatient.FirstName = "";
+            Assert.AreEqual(false, myBusinessLayer.ValidatePatient(myPatient, out strMessage));
+            Assert.Contains(strMessage, "First Name is required.");
+
+            //	act, assert: a date of birth that is not a date
+            myPatient = GenerateValidPatient();
+            myPatient.DateOfBirth = "31/31/1955";
+            Assert.AreEqual(false, myBusinessLayer.ValidatePatient(myPatient, out strMessage));
+            Assert.Contains(strMessage, "Date Of Birth is invalid.");
+
+            //	act, assert: a zip code of neither 5 nor 10 characters
+            myPatient = GenerateValidPatient();
+            myPatient.ZipCode = "1234";
+            Assert.AreEqual(false, myBusinessLayer.ValidatePatient(myPatient, out strMessage));
+            Assert.Contains(strMessage, "Zip Code is invalid. Must be in 99999 or 99999-9999 format.");
+
+            //	act, assert: the preloaded patient's Patient ID under another identity
+            myPatient = GenerateValidPatient();
+            myPatient.PatientIdentity = -1;
+            myPatient.PatientID = "U2SINGER";
+            Assert.AreEqual(false, myBusinessLayer.ValidatePatient(myPatient, out strMessage));
+            Assert.Contains(strMessage, "Patient ID already exists for another patient.");
+
+            //	act, assert: a valid patient
+            Assert.AreEqual(true, myBusinessLayer.ValidatePatient(GenerateValidPatient(), out strMessage));
+            Assert.AreEqual("", strMessage);
+        }
+
+        [Test]
+        public void Get_An_Unknown_Patient()
+        {
+            //	arrange
+            Page myPage = new Page();
+            myPage.Controls.Add(GenerateHtmlForm());
+            Controller myController = new Controller(myPage);
+
+            _txtPatientIdentity.Value = "";
+            _txtPatientID.Text = "NOBODY";
+
+            //	act
+            myController.GetPatientInformation();
+
+            //  assert
+            Assert.AreEqual("", _txtPatientIdentity.Value);
+            Assert.AreEqual("", _txtLastName.Text);
+            Assert.AreEqual("", _txtFirstName.Text);
+            Assert.AreEqual("", _txtDateOfBirth.Text);
+        }
+
+        [Test]
+        public void Save_A_Patient_With_A_Date_Of_Birth_That_Is_Not_A_Date()
+        {
+            //	arrange
+            long lngPatientIdentity = 0;
+            string strErrorDesc = null;
+            bool blnError;
+            DataLayer myDataLayer = new DataLayer();
+            Patient myPatient = GenerateValidPatient();
+            myPatient.PatientID = "NODATE";
+            myPatient.DateOfBirth = "not a date";
+
+            //	act
+            bool blnSaved = myDataLayer.SavePatient(myPatient, ref lngPatientIdentity, ref strErrorDesc);
+
+            //  assert
+            Assert.AreEqual(false, blnSaved);
+            Assert.AreEqual(0L, lngPatientIdentity);
+            Assert.AreNotEqual("", strErrorDesc);
+            Assert.AreEqual(0, myDataLayer.GetPatientInformation("NODATE", out blnError, out strErrorDesc).Rows.Count);
         }
     }
 }
