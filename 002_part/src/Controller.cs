@@ -103,7 +103,8 @@ namespace myMvcController
             {
                 _lblMessage.Text = errorMessage;
             }
-            _txtPatientIdentity.Value = patientIdentity.ToString();
+            if (ok)
+                _txtPatientIdentity.Value = patientIdentity.ToString();
         }
 
         public void btnReset_Click()

@@ -268,6 +268,15 @@ namespace myMvcUnitTests
             //  assert
             Assert.AreEqual("HEWSON", _txtLastName.Text);
 
+            // save with the last name left empty: refused, and the patient stays the one looked up
+            _txtLastName.Text = "";
+
+            //	act
+            myController.btnSave_Click();
+
+            //  assert
+            Assert.AreNotEqual("Patient Updated", _lblMessage.Text);
+
             // change last name and first name
             _txtLastName.Text = "Vox";
             _txtFirstName.Text = "Bono";
