@@ -1,5 +1,5 @@
 // Stand-in for MbUnit and Gallio, which no registry here serves: only the members that
-// 004_myMvcTests calls. Runner.cs beside it runs the tests in Gallio's place.
+// src/myMvcTests calls. Runner.cs beside it runs the tests in Gallio's place.
 using System;
 using System.Collections.Generic;
 

@@ -1,6 +1,6 @@
 // Stand-in for Microsoft SQL Server, which can't be had here. A TCP server on 127.0.0.1 (port from
 // the command line, 1433 by default) speaking just enough TDS 7.4 for Mono's SqlClient. It holds
-// PATIENTS in memory and does what 003_myMvcDataLayer/src/myMvcDataLayer/Patients.sql's procedures
+// PATIENTS in memory and does what src/myMvcDataLayer/Patients.sql's procedures
 // and DataLayer's "DELETE FROM PATIENTS" do; anything else is answered with an error.
 using System;
 using System.Collections.Generic;

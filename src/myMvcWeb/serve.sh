@@ -3,13 +3,13 @@
 # build/web at http://127.0.0.1:8080/Default.aspx until Ctrl-C; then stops all three by their ids.
 # With "smoke": checks the page once through the real host instead, then stops them.
 set -eu
-cd "$(dirname "$0")/.."
+cd "$(dirname "$0")/../.."
 B=$PWD/build
 mono $B/SqlServer.exe 1433 & sql=$!
 fastcgi-mono-server4 /applications=/:$B/web /socket=tcp:127.0.0.1:9000 > $B/fastcgi.log 2>&1 & fastcgi=$!
 trap 'kill $sql $fastcgi $(cat $B/nginx.pid) 2>/dev/null' EXIT
 trap 'exit 130' INT TERM
-nginx -p $B/ -c $PWD/006_myMvcWeb/nginx.conf
+nginx -p $B/ -c $PWD/src/myMvcWeb/nginx.conf
 url=http://127.0.0.1:8080/Default.aspx
 
 if [ "${1-}" != smoke ]; then
