@@ -55,11 +55,9 @@ namespace myMvcBusinessLayer
         public bool ValidatePatient(Patient patient, out string errorMessage)
         {
             bool allOk = true;
-            bool status;
             bool patientIDerror;
             StringBuilder sb = new StringBuilder();
-            DateTime dtb;
-            bool result;
+            DateTime dateOfBirth;
 
             if (patient.PatientID.Length == 0)
             {
@@ -102,8 +100,7 @@ namespace myMvcBusinessLayer
                 allOk = false;
             }
 
-            result = DateTime.TryParse(patient.DateOfBirth, out dtb);
-            if (!result)
+            if (!DateTime.TryParse(patient.DateOfBirth, out dateOfBirth))
             {
                 sb.Append("Date Of Birth is invalid.<br>");
                 allOk = false;
@@ -115,8 +112,7 @@ namespace myMvcBusinessLayer
                 allOk = false;
             }
 
-            status = ValidatePatientID(patient, out patientIDerror, out errorMessage);
-            if (!status)
+            if (!ValidatePatientID(patient, out patientIDerror, out errorMessage))
             {
                 sb.Append("Patient ID already exists for another patient.<br>");
                 allOk = false;

@@ -196,7 +196,7 @@ namespace myMvcDataLayer
            catch (Exception ex)
            {
                CloseConnection();
-               saveMessage = ex.Message.ToString();
+               saveMessage = ex.Message;
                patientIdentity = 0;
                return false;
            }
