@@ -98,13 +98,12 @@ namespace myMvcController
                     _lblMessage.Text = "Patient Successfully Added";
                 else
                     _lblMessage.Text = "Patient Updated";
+                _txtPatientIdentity.Value = patientIdentity.ToString();
             }
             else
             {
                 _lblMessage.Text = errorMessage;
             }
-            if (ok)
-                _txtPatientIdentity.Value = patientIdentity.ToString();
         }
 
         public void btnReset_Click()
